@@ -171,6 +171,7 @@ namespace CommonSettings
          PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
       }
 
+      [SuppressPropertyChangedWarnings]
       private void OnPeerSettingValuePropertyChanged(object sender,
          PropertyChangedEventArgs propertyChangedEventArgs)
       {
@@ -309,6 +310,7 @@ namespace CommonSettings
             if (_type == value)
                return;
             _type = value;
+            ClearExcept(value);
             OnPropertyChanged(nameof(Value));
             OnPropertyChanged();
          }

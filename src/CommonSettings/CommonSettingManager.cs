@@ -101,8 +101,7 @@ namespace CommonSettings
 
 		public CommonSetting GetSetting(string name)
 		{
-			var cs = _settings.FirstOrDefault(s => s.Name == name);
-			return cs;
+			return _settings.FirstOrDefault(s => s.Name == name);
 		}
 
 		public void Load()

@@ -377,11 +377,11 @@ namespace CommonSettings
          return result;
       }
 
-      public void Copy(CommonSettingValue otherSettingLocal)
+      public void Copy(CommonSettingValue otherValue)
       {
-         Type = otherSettingLocal.Type;
-         Value = otherSettingLocal.Value;
-         Status = otherSettingLocal.Status;
+         Type = otherValue.Type;
+         Value = otherValue.Value;
+         Status = otherValue.Status;
       }
 
       public override bool Equals(object obj)
